@@ -76,6 +76,7 @@ namespace AionLauncher
                     try { File.Delete(tmp); } catch { }
                     return false;
                 }
+                log("[런처갱신] 받은 파일 확인 — md5 " + got + " 일치");
 
                 WriteSwapScript(bat, exe, tmp);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
@@ -128,7 +129,7 @@ namespace AionLauncher
             File.WriteAllText(batPath, s.ToString(), Encoding.Default);
         }
 
-        static string Md5(string path)
+        internal static string Md5(string path)
         {
             using (MD5 md5 = MD5.Create())
             using (FileStream fs = File.OpenRead(path))

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web.Script.Serialization;
+using AionLauncher;
+using Xunit;
+
+public class MainFormTests : IDisposable
+{
+    readonly string _server = TestFiles.NewDir(), _client = TestFiles.NewDir();
+
+    public void Dispose()
+    {
+        TestFiles.Clean();
+        Directory.Delete(_server, true);
+        Directory.Delete(_client, true);
+    }
+
+    MainForm Start(Manifest m, bool colorChanged)
+    {
+        File.WriteAllText(Path.Combine(_server, "manifest.json"), new JavaScriptSerializer().Serialize(m));
+        TestFiles.WriteConfig(string.Format("client_dir = {0}\r\nmanifest_url = {1}/manifest.json\r\nverify_on_start = 0\r\n",
+            _client, TestFiles.Url(_server)));
+        MainForm f = new MainForm();
+        f.ColorChangedAtStart = colorChanged;
+        f.Show();
+        return f;
+    }
+
+    [Fact]
+    public void Window_shows_the_manifest_brand_and_notice()
+    {
+        Manifest m = new Manifest();
+        m.version = "7";
+        m.notice = "오늘 점검 없음";
+        m.brand = new BrandInfo();
+        m.brand.name = "TEST REALM";
+        m.brand.title = "TEST REALM 런처";
+        using (MainForm f = Start(m, false))
+        {
+            Assert.True(TestFiles.Pump(delegate { return f.Text == "TEST REALM 런처"; }, 10000));
+            Assert.NotNull(TestFiles.FindLabel(f, "오늘 점검 없음"));
+            Assert.NotNull(TestFiles.FindLabel(f, "TEST REALM"));
+            Assert.True(TestFiles.Pump(delegate { return TestFiles.FindLabel(f, "바로 시작할 수 있습니다") != null; }, 10000));
+            f.Close();
+        }
+    }
+
+    [Fact]
+    public void Saved_colour_patches_its_ui_pak_after_the_restart()
+    {
+        TestFiles.Write(_server, "textures/ui/ui.pak", "기본 색");
+        string red = TestFiles.Write(_server, "colors/red.pak", "붉은 색 UI 묶음");
+        TestFiles.Write(_client, "textures/ui/ui.pak", "기본 색");
+        Manifest m = new Manifest();
+        m.version = "7";
+        m.base_url = TestFiles.Url(_server);
+        m.files = new List<FileEntry> { TestFiles.Entry(_server, "textures/ui/ui.pak", null) };
+        UiColorInfo c = new UiColorInfo();
+        c.id = 1; c.name = "진홍"; c.hue = 350; c.sat = 120; c.url = "colors/red.pak";
+        c.md5 = TestFiles.Md5(red); c.size = new FileInfo(red).Length;
+        m.ui_colors = new List<UiColorInfo> { c };
+        UserPrefs.SaveUiColor(1, 350, 120);
+
+        // PickColor가 다시 띄운 런처처럼 --colorchanged로 시작한다 (verify_on_start=0이어도 한 번 검사한다)
+        using (MainForm f = Start(m, true))
+        {
+            Assert.True(TestFiles.Pump(delegate { return TestFiles.FindLabel(f, "업데이트 완료") != null; }, 10000));
+            Assert.Equal(c.md5, TestFiles.Md5(Path.Combine(_client, "textures/ui/ui.pak")));
+            f.Close();
+        }
+    }
+
+    static void ReadSurge()
+    {
+        AppDomain.CurrentDomain.SetData("surge", Sk.Surge.ToArgb());
+    }
+
+    // Tint는 저장값을 한 프로세스에 한 번 읽으므로 새 AppDomain에서 처음부터 읽힌다
+    static int SurgeWithSaved(int id)
+    {
+        UserPrefs.SaveUiColor(id, 120, 100);
+        AppDomain d = AppDomain.CreateDomain("tint" + id, null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            d.DoCallBack(ReadSurge);
+            return (int)d.GetData("surge");
+        }
+        finally { AppDomain.Unload(d); }
+    }
+
+    [Fact]
+    public void Saved_colour_tints_the_accent_and_id_0_leaves_it()
+    {
+        System.Drawing.Color tinted = System.Drawing.Color.FromArgb(SurgeWithSaved(1));
+        Assert.InRange(tinted.GetHue(), 118f, 122f);
+        Assert.Equal(Tint.Swatch(120, 100).ToArgb(), tinted.ToArgb());
+        Assert.Equal(Tint.Swatch(-1000, 100).ToArgb(), SurgeWithSaved(0));
+    }
+}

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using AionLauncher;
+using Xunit;
+
+public class RelayTests
+{
+    static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
+    static Relay.Map Map(int listen, int target)
+    {
+        Relay.Map m = new Relay.Map();
+        m.Listen = listen; m.TargetHost = "127.0.0.1"; m.TargetPort = target;
+        return m;
+    }
+
+    static StreamReader Reader(TcpClient c) { return new StreamReader(c.GetStream(), Encoding.UTF8); }
+    static void Send(TcpClient c, string s) { byte[] b = Encoding.UTF8.GetBytes(s); c.GetStream().Write(b, 0, b.Length); }
+
+    [Fact]
+    public void Relay_sends_the_token_first_then_copies_both_ways()
+    {
+        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int listen = FreePort();
+        Relay r = new Relay();
+        r.SetToken("tok-123");
+        r.Start(new List<Relay.Map> { Map(listen, ((IPEndPoint)server.LocalEndpoint).Port) });
+        try
+        {
+            using (TcpClient game = new TcpClient("127.0.0.1", listen))
+            {
+                Send(game, "hello\n");
+                using (TcpClient up = server.AcceptTcpClient())
+                {
+                    up.ReceiveTimeout = 5000;
+                    StreamReader ur = Reader(up);
+                    Assert.Equal("tok-123", ur.ReadLine());
+                    Assert.Equal("hello", ur.ReadLine());
+                    Send(up, "world\n");
+                    game.ReceiveTimeout = 5000;
+                    Assert.Equal("world", Reader(game).ReadLine());
+                }
+            }
+        }
+        finally { r.Stop(); r.Stop(); server.Stop(); }
+        TcpListener again = new TcpListener(IPAddress.Loopback, listen);
+        again.Start();                                                 // Stop이 포트를 놓았다
+        again.Stop();
+    }
+
+    [Fact]
+    public void A_busy_port_makes_Start_throw_and_leaves_no_listener()
+    {
+        TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
+        busy.Start();
+        int first = FreePort();
+        Relay r = new Relay();
+        try
+        {
+            Assert.ThrowsAny<SocketException>(delegate {
+                r.Start(new List<Relay.Map> { Map(first, 1), Map(((IPEndPoint)busy.LocalEndpoint).Port, 1) });
+            });
+        }
+        finally { busy.Stop(); }
+        TcpListener again = new TcpListener(IPAddress.Loopback, first);
+        again.Start();
+        again.Stop();
+    }
+
+    [Fact]
+    public void GameRunner_fills_the_address_and_refuses_a_bad_exe()
+    {
+        string dir = TestFiles.NewDir();
+        try
+        {
+            string script = TestFiles.Write(dir, "bin/game.sh", "#!/bin/sh\necho \"$@\" > args.txt\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            Manifest m = new Manifest();
+            m.game = new GameInfo();
+            m.game.exe = "bin/game.sh";
+            m.game.args = "-ip {ip} -port {port} -ip2 {ip}";
+            Process p = new GameRunner(dir).Start(m, "127.0.0.1", 4321);
+            Assert.True(p.WaitForExit(10000));
+            Assert.Equal("-ip 127.0.0.1 -port 4321 -ip2 127.0.0.1", File.ReadAllText(Path.Combine(dir, "bin/args.txt")).Trim());
+
+            m.game.exe = "bin/none.exe";
+            Assert.Throws<FileNotFoundException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
+            m.game.exe = "../game.sh";
+            Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
+            m.game = null;
+            Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}

@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using AionLauncher;
+using Xunit;
+
+// launcher.cfg, launcher_user.cfg와 logs는 실행 폴더 하나를 함께 쓰므로 테스트를 차례로 돌린다.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class TestFiles
+{
+    public static string NewDir()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "launcher-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static string Write(string root, string rel, string text)
+    {
+        string p = Path.Combine(root, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(p));
+        File.WriteAllText(p, text);
+        return p;
+    }
+
+    public static string Md5(string path)
+    {
+        using (MD5 md5 = MD5.Create())
+            return BitConverter.ToString(md5.ComputeHash(File.ReadAllBytes(path))).Replace("-", "").ToLowerInvariant();
+    }
+
+    /// <summary>서버 폴더의 파일 그대로인 매니페스트 항목 (url이 있으면 그 자리의 파일).</summary>
+    public static FileEntry Entry(string server, string path, string url)
+    {
+        string p = Path.Combine(server, url ?? path);
+        FileEntry e = new FileEntry();
+        e.path = path; e.url = url; e.size = new FileInfo(p).Length; e.md5 = Md5(p);
+        return e;
+    }
+
+    public static string Url(string dir) { return new Uri(dir).AbsoluteUri; }
+
+    public static string AppFile(string name) { return Path.Combine(Config.AppDir(), name); }
+
+    public static void WriteConfig(string body) { File.WriteAllText(AppFile("launcher.cfg"), body, Encoding.UTF8); }
+
+    public static void Clean()
+    {
+        foreach (string f in new string[] { "launcher.cfg", "launcher_user.cfg", "verify_cache.txt" })
+            if (File.Exists(AppFile(f))) File.Delete(AppFile(f));
+    }
+
+    /// <summary>창의 메시지를 돌리며 조건을 기다린다.</summary>
+    public static bool Pump(Func<bool> until, int ms)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        while (!until() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+        return until();
+    }
+
+    public static Label FindLabel(Control root, string text)
+    {
+        foreach (Control c in root.Controls)
+        {
+            Label l = c as Label;
+            if (l != null && l.Text == text) return l;
+            Label inner = FindLabel(c, text);
+            if (inner != null) return inner;
+        }
+        return null;
+    }
+}
