@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using AionLauncher;
 using Xunit;
 
@@ -21,10 +22,12 @@ public class MainFormTests : IDisposable
         File.WriteAllText(Path.Combine(_server, "manifest.json"), new JavaScriptSerializer().Serialize(m));
         TestFiles.WriteConfig(string.Format("client_dir = {0}\r\nmanifest_url = {1}/manifest.json\r\nverify_on_start = 0\r\n",
             _client, TestFiles.Url(_server)));
-        MainForm f = new MainForm();
-        f.ColorChangedAtStart = colorChanged;
-        f.Show();
-        return f;
+        return TestFiles.Run(delegate
+        {
+            MainForm f = new MainForm();
+            f.ColorChangedAtStart = colorChanged;
+            return f;
+        });
     }
 
     [Fact]
@@ -36,14 +39,13 @@ public class MainFormTests : IDisposable
         m.brand = new BrandInfo();
         m.brand.name = "TEST REALM";
         m.brand.title = "TEST REALM 런처";
-        using (MainForm f = Start(m, false))
+        MainForm f = Start(m, false);
+        Assert.True(TestFiles.WaitFor(f, delegate { return f.Text == "TEST REALM 런처"; }, 10000));
+        Assert.True(TestFiles.WaitFor(f, delegate
         {
-            Assert.True(TestFiles.Pump(delegate { return f.Text == "TEST REALM 런처"; }, 10000));
-            Assert.NotNull(TestFiles.FindLabel(f, "오늘 점검 없음"));
-            Assert.NotNull(TestFiles.FindLabel(f, "TEST REALM"));
-            Assert.True(TestFiles.Pump(delegate { return TestFiles.FindLabel(f, "바로 시작할 수 있습니다") != null; }, 10000));
-            f.Close();
-        }
+            return TestFiles.Find<Label>(f, "TEST REALM") != null && TestFiles.Find<Label>(f, "오늘 점검 없음") != null;
+        }, 0));
+        TestFiles.Close(f);
     }
 
     [Fact]
@@ -63,12 +65,12 @@ public class MainFormTests : IDisposable
         UserPrefs.SaveUiColor(1, 350, 120);
 
         // PickColor가 다시 띄운 런처처럼 --colorchanged로 시작한다 (verify_on_start=0이어도 한 번 검사한다)
-        using (MainForm f = Start(m, true))
-        {
-            Assert.True(TestFiles.Pump(delegate { return TestFiles.FindLabel(f, "업데이트 완료") != null; }, 10000));
-            Assert.Equal(c.md5, TestFiles.Md5(Path.Combine(_client, "textures/ui/ui.pak")));
-            f.Close();
-        }
+        // Mono는 작업 스레드가 BeginInvoke로 보낸 상태 문구의 순서를 지키지 않을 때가 있어,
+        // 문구 대신 Done만 켜는 게임 시작 버튼을 기다린다
+        MainForm f = Start(m, true);
+        Assert.True(TestFiles.WaitFor(f, delegate { return TestFiles.Find<FlatBtn>(f, "게임 시작").Enabled; }, 10000));
+        Assert.Equal(c.md5, TestFiles.Md5(Path.Combine(_client, "textures/ui/ui.pak")));
+        TestFiles.Close(f);
     }
 
     static void ReadSurge()

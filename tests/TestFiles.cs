@@ -54,21 +54,44 @@ static class TestFiles
             if (File.Exists(AppFile(f))) File.Delete(AppFile(f));
     }
 
-    /// <summary>창의 메시지를 돌리며 조건을 기다린다.</summary>
-    public static bool Pump(Func<bool> until, int ms)
+    /// <summary>프로그램처럼 창을 자기 STA 스레드의 Application.Run으로 띄운다.</summary>
+    public static T Run<T>(Func<T> make) where T : Form
     {
-        DateTime end = DateTime.Now.AddMilliseconds(ms);
-        while (!until() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
-        return until();
+        T form = null;
+        ManualResetEvent shown = new ManualResetEvent(false);
+        Thread t = new Thread(delegate()
+        {
+            form = make();
+            form.Shown += delegate { shown.Set(); };
+            Application.Run(form);
+        });
+        t.SetApartmentState(ApartmentState.STA);
+        t.IsBackground = true;
+        t.Start();
+        Assert.True(shown.WaitOne(10000));
+        return form;
     }
 
-    public static Label FindLabel(Control root, string text)
+    /// <summary>창 스레드에서 조건을 물어 가며 기다린다.</summary>
+    public static bool WaitFor(Form f, Func<bool> until, int ms)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        while (!(bool)f.Invoke(until))
+        {
+            if (DateTime.Now > end) return false;
+            Thread.Sleep(50);
+        }
+        return true;
+    }
+
+    public static void Close(Form f) { f.Invoke((MethodInvoker)delegate { f.Close(); }); }
+
+    public static T Find<T>(Control root, string text) where T : Control
     {
         foreach (Control c in root.Controls)
         {
-            Label l = c as Label;
-            if (l != null && l.Text == text) return l;
-            Label inner = FindLabel(c, text);
+            if (c is T && c.Text == text) return (T)c;
+            T inner = Find<T>(c, text);
             if (inner != null) return inner;
         }
         return null;
