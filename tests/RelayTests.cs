@@ -10,11 +10,19 @@ using Xunit;
 
 public class RelayTests
 {
+    static TcpListener Open(int port)
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, port);
+        l.Start();
+        return l;
+    }
+
+    static int PortOf(TcpListener l) { return ((IPEndPoint)l.LocalEndpoint).Port; }
+
     static int FreePort()
     {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        TcpListener l = Open(0);
+        int port = PortOf(l);
         l.Stop();
         return port;
     }
@@ -32,12 +40,11 @@ public class RelayTests
     [Fact]
     public void Relay_sends_the_token_first_then_copies_both_ways()
     {
-        TcpListener server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
+        TcpListener server = Open(0);
         int listen = FreePort();
         Relay r = new Relay();
         r.SetToken("tok-123");
-        r.Start(new List<Relay.Map> { Map(listen, ((IPEndPoint)server.LocalEndpoint).Port) });
+        r.Start(new List<Relay.Map> { Map(listen, PortOf(server)) });
         try
         {
             using (TcpClient game = new TcpClient("127.0.0.1", listen))
@@ -56,28 +63,23 @@ public class RelayTests
             }
         }
         finally { r.Stop(); r.Stop(); server.Stop(); }
-        TcpListener again = new TcpListener(IPAddress.Loopback, listen);
-        again.Start();                                                 // Stop이 포트를 놓았다
-        again.Stop();
+        Open(listen).Stop();                                           // Stop이 포트를 놓았다
     }
 
     [Fact]
     public void A_busy_port_makes_Start_throw_and_leaves_no_listener()
     {
-        TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
-        busy.Start();
+        TcpListener busy = Open(0);
         int first = FreePort();
         Relay r = new Relay();
         try
         {
             Assert.ThrowsAny<SocketException>(delegate {
-                r.Start(new List<Relay.Map> { Map(first, 1), Map(((IPEndPoint)busy.LocalEndpoint).Port, 1) });
+                r.Start(new List<Relay.Map> { Map(first, 1), Map(PortOf(busy), 1) });
             });
         }
         finally { busy.Stop(); }
-        TcpListener again = new TcpListener(IPAddress.Loopback, first);
-        again.Start();
-        again.Stop();
+        Open(first).Stop();                                            // 먼저 연 포트도 닫혔다
     }
 
     [Fact]
