@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using AionLauncher;
@@ -39,13 +41,69 @@ public class MainFormTests : IDisposable
         m.brand = new BrandInfo();
         m.brand.name = "TEST REALM";
         m.brand.title = "TEST REALM 런처";
-        MainForm f = Start(m, false);
-        Assert.True(TestFiles.WaitFor(f, delegate { return f.Text == "TEST REALM 런처"; }, 10000));
-        Assert.True(TestFiles.WaitFor(f, delegate
+        TcpListener server = TestFiles.Open(0);                        // 접속만 받아 주는 게임 서버
+        m.server = new ServerInfo();
+        m.server.host = "127.0.0.1"; m.server.port = TestFiles.PortOf(server);
+        try
         {
-            return TestFiles.Find<Label>(f, "TEST REALM") != null && TestFiles.Find<Label>(f, "오늘 점검 없음") != null;
-        }, 0));
-        TestFiles.Close(f);
+            MainForm f = Start(m, false);
+            Assert.True(TestFiles.WaitFor(f, delegate { return f.Text == "TEST REALM 런처"; }, 10000));
+            Assert.True(TestFiles.WaitFor(f, delegate
+            {
+                return TestFiles.Find<Label>(f, "TEST REALM") != null && TestFiles.Find<Label>(f, "오늘 점검 없음") != null;
+            }, 0));
+            Assert.True(TestFiles.WaitFor(f, delegate { return TestFiles.Find<Label>(f, "서버 정상") != null; }, 10000));
+            TestFiles.Close(f);
+        }
+        finally { server.Stop(); }
+    }
+
+    [Fact]
+    public void Play_runs_the_game_through_the_relay_with_the_token_and_stops_it_after()
+    {
+        TcpListener server = TestFiles.Open(0);
+        int listen = TestFiles.FreePort();
+        string script = TestFiles.Write(_client, "bin/game.sh", "#!/bin/sh\necho \"$@\" > args.txt\nsleep 3\n");
+        Process.Start("chmod", "+x " + script).WaitForExit();
+        Manifest m = new Manifest();
+        m.version = "7";
+        m.game = new GameInfo();
+        m.game.exe = "bin/game.sh"; m.game.args = "-ip {ip} -port {port}";
+        m.relay = new RelayInfo();
+        m.relay.enabled = true;
+        RelayMap map = new RelayMap();
+        map.listen = listen; map.target_port = TestFiles.PortOf(server);
+        m.relay.maps = new List<RelayMap> { map };
+        m.token = new TokenInfo();
+        m.token.enabled = true;
+        m.token.url = TestFiles.Url(TestFiles.Write(_server, "token.txt", "tok-123\n"));
+        try
+        {
+            MainForm f = Start(m, false);
+            FlatBtn play = null;
+            Assert.True(TestFiles.WaitFor(f, delegate
+            {
+                play = TestFiles.Find<FlatBtn>(f, "게임 시작");
+                return play.Enabled;
+            }, 10000));
+            TestFiles.Click(f, play);
+
+            string args = Path.Combine(_client, "bin/args.txt");
+            Assert.True(TestFiles.WaitFor(f, delegate { return File.Exists(args) && File.ReadAllText(args).EndsWith("\n"); }, 5000));
+            Assert.Equal("-ip 127.0.0.1 -port " + listen, File.ReadAllText(args).Trim());
+            using (TcpClient game = new TcpClient("127.0.0.1", listen))
+            using (TcpClient up = server.AcceptTcpClient())
+            {
+                up.ReceiveTimeout = 5000;
+                Assert.Equal("tok-123", new StreamReader(up.GetStream()).ReadLine());
+            }
+
+            // 스크립트가 끝나면 릴레이가 멈추고 다시 시작할 수 있다 (그 뒤라야 닫을 때 묻지 않는다)
+            Assert.True(TestFiles.WaitFor(f, delegate { return play.Text == "게임 시작" && play.Enabled; }, 10000));
+            TestFiles.Open(listen).Stop();
+            TestFiles.Close(f);
+        }
+        finally { server.Stop(); }
     }
 
     [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using AionLauncher;
@@ -10,23 +9,6 @@ using Xunit;
 
 public class RelayTests
 {
-    static TcpListener Open(int port)
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, port);
-        l.Start();
-        return l;
-    }
-
-    static int PortOf(TcpListener l) { return ((IPEndPoint)l.LocalEndpoint).Port; }
-
-    static int FreePort()
-    {
-        TcpListener l = Open(0);
-        int port = PortOf(l);
-        l.Stop();
-        return port;
-    }
-
     static Relay.Map Map(int listen, int target)
     {
         Relay.Map m = new Relay.Map();
@@ -38,13 +20,12 @@ public class RelayTests
     static void Send(TcpClient c, string s) { byte[] b = Encoding.UTF8.GetBytes(s); c.GetStream().Write(b, 0, b.Length); }
 
     [Fact]
-    public void Relay_sends_the_token_first_then_copies_both_ways()
+    public void Relay_without_a_token_copies_both_ways()
     {
-        TcpListener server = Open(0);
-        int listen = FreePort();
+        TcpListener server = TestFiles.Open(0);
+        int listen = TestFiles.FreePort();
         Relay r = new Relay();
-        r.SetToken("tok-123");
-        r.Start(new List<Relay.Map> { Map(listen, PortOf(server)) });
+        r.Start(new List<Relay.Map> { Map(listen, TestFiles.PortOf(server)) });
         try
         {
             using (TcpClient game = new TcpClient("127.0.0.1", listen))
@@ -54,7 +35,6 @@ public class RelayTests
                 {
                     up.ReceiveTimeout = 5000;
                     StreamReader ur = Reader(up);
-                    Assert.Equal("tok-123", ur.ReadLine());
                     Assert.Equal("hello", ur.ReadLine());
                     Send(up, "world\n");
                     game.ReceiveTimeout = 5000;
@@ -63,23 +43,22 @@ public class RelayTests
             }
         }
         finally { r.Stop(); r.Stop(); server.Stop(); }
-        Open(listen).Stop();                                           // Stop이 포트를 놓았다
     }
 
     [Fact]
     public void A_busy_port_makes_Start_throw_and_leaves_no_listener()
     {
-        TcpListener busy = Open(0);
-        int first = FreePort();
+        TcpListener busy = TestFiles.Open(0);
+        int first = TestFiles.FreePort();
         Relay r = new Relay();
         try
         {
             Assert.ThrowsAny<SocketException>(delegate {
-                r.Start(new List<Relay.Map> { Map(first, 1), Map(PortOf(busy), 1) });
+                r.Start(new List<Relay.Map> { Map(first, 1), Map(TestFiles.PortOf(busy), 1) });
             });
         }
         finally { busy.Stop(); }
-        Open(first).Stop();                                            // 먼저 연 포트도 닫혔다
+        TestFiles.Open(first).Stop();                                            // 먼저 연 포트도 닫혔다
     }
 
     [Fact]

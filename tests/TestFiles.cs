@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -82,6 +85,30 @@ static class TestFiles
             Thread.Sleep(50);
         }
         return true;
+    }
+
+    /// <summary>창 스레드에서 컨트롤을 누른 것처럼 Click을 일으킨다.</summary>
+    public static void Click(Form f, Control c)
+    {
+        MethodInfo onClick = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+        f.Invoke((MethodInvoker)delegate { onClick.Invoke(c, new object[] { EventArgs.Empty }); });
+    }
+
+    public static TcpListener Open(int port)
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, port);
+        l.Start();
+        return l;
+    }
+
+    public static int PortOf(TcpListener l) { return ((IPEndPoint)l.LocalEndpoint).Port; }
+
+    public static int FreePort()
+    {
+        TcpListener l = Open(0);
+        int port = PortOf(l);
+        l.Stop();
+        return port;
     }
 
     public static void Close(Form f) { f.Invoke((MethodInvoker)delegate { f.Close(); }); }
