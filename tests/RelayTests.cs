@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -61,29 +60,18 @@ public class RelayTests
         TestFiles.Open(first).Stop();                                            // 먼저 연 포트도 닫혔다
     }
 
+    // 주소를 채워 띄우는 길은 MainFormTests의 게임 시작 테스트가 지난다
     [Fact]
-    public void GameRunner_fills_the_address_and_refuses_a_bad_exe()
+    public void GameRunner_refuses_a_missing_or_unsafe_exe()
     {
-        string dir = TestFiles.NewDir();
-        try
-        {
-            string script = TestFiles.Write(dir, "bin/game.sh", "#!/bin/sh\necho \"$@\" > args.txt\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
-            Manifest m = new Manifest();
-            m.game = new GameInfo();
-            m.game.exe = "bin/game.sh";
-            m.game.args = "-ip {ip} -port {port} -ip2 {ip}";
-            Process p = new GameRunner(dir).Start(m, "127.0.0.1", 4321);
-            Assert.True(p.WaitForExit(10000));
-            Assert.Equal("-ip 127.0.0.1 -port 4321 -ip2 127.0.0.1", File.ReadAllText(Path.Combine(dir, "bin/args.txt")).Trim());
-
-            m.game.exe = "bin/none.exe";
-            Assert.Throws<FileNotFoundException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
-            m.game.exe = "../game.sh";
-            Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
-            m.game = null;
-            Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
-        }
-        finally { Directory.Delete(dir, true); }
+        string dir = Path.GetTempPath();
+        Manifest m = new Manifest();
+        m.game = new GameInfo();
+        m.game.exe = "bin/none.exe";
+        Assert.Throws<FileNotFoundException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
+        m.game.exe = "../game.sh";
+        Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
+        m.game = null;
+        Assert.Throws<InvalidOperationException>(delegate { new GameRunner(dir).Start(m, "127.0.0.1", 1); });
     }
 }
