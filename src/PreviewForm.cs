@@ -300,9 +300,8 @@ namespace AionLauncher
                 try
                 {
                     // BeginInvoke throws once the form's handle is gone, for example after the
-                    // user closes the dialog mid-download. That is swallowed so the background
-                    // thread just ends. The downloaded bitmap is then never cached or disposed by
-                    // the form.
+                    // user closes the dialog mid-download. The background thread then just ends
+                    // and disposes the bitmap that the form will never cache.
                     this.BeginInvoke((Action)delegate
                     {
                         _loading.Remove(id);
@@ -315,7 +314,7 @@ namespace AionLauncher
                         ImageReady = true;
                     });
                 }
-                catch { }
+                catch { if (got != null) got.Dispose(); }
             }) { IsBackground = true }.Start();
         }
 
