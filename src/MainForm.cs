@@ -416,7 +416,7 @@ namespace AionLauncher
         /// Posts asynchronously from worker threads so the worker never blocks on the UI; calls
         /// after disposal are dropped.
         /// </summary>
-        void Ui(Action a) { if (IsDisposed) return; if (InvokeRequired) BeginInvoke((Delegate)a); else a(); }
+        void Ui(Action a) { if (IsDisposed) return; if (InvokeRequired) BeginInvoke(a); else a(); }
 
         void SetStatus(int pct, string msg, Color? color)
         {
@@ -801,7 +801,7 @@ namespace AionLauncher
                     using (Bitmap bmp = new Bitmap(pf.Width, pf.Height))
                     {
                         pf.DrawToBitmap(bmp, new Rectangle(0, 0, pf.Width, pf.Height));
-                        bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                        bmp.Save(path, ImageFormat.Png);
                     }
                     Logger.Write("[개발] 미리보기 캡처 " + path + " ready=" + pf.ImageReady);
                 }
@@ -1069,7 +1069,7 @@ namespace AionLauncher
                     gp.Exited += delegate(object s2, EventArgs e2) { OnGameExited(pid); };
                     gp.EnableRaisingEvents = true;
                     _games++;
-                    Logger.Write(string.Format("[게임] 실행 (pid {0}) — 실행 중 클라 {1}개", (long)pid, (long)_games));
+                    Logger.Write(string.Format("[게임] 실행 (pid {0}) — 실행 중 클라 {1}개", pid, _games));
                 }
 
                 // If runner.Start returned null and no game runs, buttons are re-enabled here;
@@ -1114,11 +1114,11 @@ namespace AionLauncher
                 if (_games > 0) _games--;
                 if (_games > 0)
                 {
-                    Logger.Write(string.Format("[게임] 종료 감지 (pid {0}) — 남은 클라 {1}개 · 릴레이 유지", (long)pid, (long)_games));
+                    Logger.Write(string.Format("[게임] 종료 감지 (pid {0}) — 남은 클라 {1}개 · 릴레이 유지", pid, _games));
                     ShowGameCount();
                     return;
                 }
-                Logger.Write(string.Format("[게임] 종료 감지 (pid {0}) — 마지막 클라 · 릴레이 정리 후 재실행 가능 상태로 복구", (long)pid));
+                Logger.Write(string.Format("[게임] 종료 감지 (pid {0}) — 마지막 클라 · 릴레이 정리 후 재실행 가능 상태로 복구", pid));
                 if (_relay != null) { _relay.Stop(); _relay = null; }
                 _play.Text = "게임 시작";
                 _play.Enabled = true; _verify.Enabled = true;
