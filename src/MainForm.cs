@@ -759,8 +759,7 @@ namespace AionLauncher
             }
             int cur = UserPrefs.LoadUiColor();
             string sub = "기본";
-            // -1000 is passed as the hue for the default swatch.
-            Color dot = Tint.Swatch(-1000, 100);
+            Color dot = Tint.Swatch(PreviewForm.NO_TINT, 100);
             foreach (UiColorInfo c in list)
             {
                 if (c.id != cur) continue;

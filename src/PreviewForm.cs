@@ -15,7 +15,7 @@ namespace AionLauncher
         class Entry { public int Id; public int Hue; public int Sat; public string Name; public string Preview; }
 
         const int W = 1000, H = 690, TBAR = 34, CHIP_H = 54, BOT = 74;
-        const int NO_CATEGORY = -1000;
+        public const int NO_TINT = -1000;   // 색을 입히지 않는 기본 칩의 hue
         readonly List<Entry> _items = new List<Entry>();
         readonly List<Chip> _chips = new List<Chip>();
         readonly Dictionary<int, Image> _cache = new Dictionary<int, Image>();
@@ -40,7 +40,7 @@ namespace AionLauncher
             _currentId = currentId;
             _sel = currentId;
             // 첫 칩은 색을 입히지 않는 기본.
-            _items.Add(new Entry { Id = 0, Hue = NO_CATEGORY, Sat = 100,
+            _items.Add(new Entry { Id = 0, Hue = NO_TINT, Sat = 100,
                                    Name = "기본", Preview = m.ui_default_preview });
             foreach (UiColorInfo c in colors)
                 _items.Add(new Entry { Id = c.id, Hue = c.hue, Sat = c.sat, Name = c.name, Preview = c.preview });
@@ -160,9 +160,9 @@ namespace AionLauncher
                 Entry e = Find(_sel);
                 if (e == null) return;
                 PickedId = e.Id;
-                // The NO_CATEGORY marker of the default entry never leaves the form. Its hue is
+                // The NO_TINT marker of the default entry never leaves the form. Its hue is
                 // reported as 0.
-                PickedHue = (e.Hue == NO_CATEGORY) ? 0 : e.Hue;
+                PickedHue = (e.Hue == NO_TINT) ? 0 : e.Hue;
                 PickedSat = e.Sat;
                 DialogResult = DialogResult.OK;
                 Close();

@@ -155,6 +155,6 @@ public class MainFormTests : IDisposable
         System.Drawing.Color tinted = System.Drawing.Color.FromArgb(SurgeWithSaved(1));
         Assert.InRange(tinted.GetHue(), 118f, 122f);
         Assert.Equal(Tint.Swatch(120, 100).ToArgb(), tinted.ToArgb());
-        Assert.Equal(Tint.Swatch(-1000, 100).ToArgb(), SurgeWithSaved(0));
+        Assert.Equal(Tint.Swatch(PreviewForm.NO_TINT, 100).ToArgb(), SurgeWithSaved(0));
     }
 }
