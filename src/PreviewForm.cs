@@ -282,7 +282,7 @@ namespace AionLauncher
                         catch { }
                         using (System.Net.WebClient wc = new System.Net.WebClient())
                         {
-                            wc.Headers.Add("User-Agent", "AionLauncher/1.2.0");
+                            wc.Headers.Add("User-Agent", "AionLauncher/" + SelfUpdate.CurrentVersion);
                             bytes = wc.DownloadData(u);
                         }
                     }
