@@ -521,7 +521,7 @@ namespace AionLauncher
                 }
 
                 ProbeServer();
-                StartPing();
+                StopPing();
 
                 // 검사 전에 고른 UI 색상을 파일 목록에 반영한다
                 bool colorOn = ApplyUiColor(_manifest);
@@ -863,7 +863,7 @@ namespace AionLauncher
         }
 
         // 이전 핑 측정을 멈춘다
-        void StartPing()
+        void StopPing()
         {
             // Only stops an earlier meter; no new one is started here, so _ping stays null after
             // this call.
